@@ -1,0 +1,6 @@
+namespace LocalFiles.Common.Models;
+
+/// <summary>
+/// Raised when an upload fails at the HTTP transport level.
+/// </summary>
+class NoNetworkException : ApplicationException { }

@@ -1,0 +1,11 @@
+using Foundation;
+
+namespace LocalFiles.Mac
+{
+	partial class ViewController
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}
