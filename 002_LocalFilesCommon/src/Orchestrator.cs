@@ -144,7 +144,7 @@ public class Orchestrator
             await _secureTokenStorage.StoreTokenForFileAsync(localFileInfo.Id, openFileRequest.Token);
 
             // A clean copy is opened as is, so a matching file is not downloaded again.
-            if (localFileInfo.Status == FileStatus.Clean)
+            if (localFileInfo.Status == (int)LocalFileInfoStatus.Synchronized)
             {
                 OpenFile(localFileInfo.AbsolutePath);
             }
@@ -195,7 +195,7 @@ public class Orchestrator
 
         // Reloaded because the queued item may be stale; a removed or already-synced file is
         // skipped without changing state.
-        if (fileInfo == null || fileInfo.Status == FileStatus.Clean)
+        if (fileInfo == null || fileInfo.Status == (int)LocalFileInfoStatus.Synchronized)
         {
             _logger.LogTrace("File {id} does not need to be uploaded!", localFileInfo.Id);
             return;

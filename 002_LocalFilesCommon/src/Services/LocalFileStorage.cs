@@ -3,10 +3,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using LocalFiles.Common;
 using LocalFiles.Common.Interfaces;
-using LocalFiles.Common.Messaging;
 using LocalFiles.Common.Helpers;
 using LocalFiles.Common.Models;
-using LocalFiles.Common.Requests;
 using Dapper;
 
 namespace LocalFiles.Common.Services;
@@ -83,7 +81,7 @@ public class LocalFileStorage : ILocalFileStorage
 
                 // The query returns only Modified rows; this check keeps uploads limited to that
                 // status.
-                if (file.Status == LocalFileStatus.Modified)
+                if (file.Status == (int)LocalFileInfoStatus.Modified)
                 {
                     _logger.LogDebug("Scheduling file for upload {absolutePath}", file.AbsolutePath);
                     await MessagingBus.AddWorkItemAsync(new UploadFileRequest(file));
@@ -165,14 +163,14 @@ public class LocalFileStorage : ILocalFileStorage
             }
 
             // The stored row is reused only when version, URL and checksum all match. Any
-            // difference marks it OutdatedLocalFile so it is fetched again, and the file on disk
+            // difference marks it WaitingForDownload so it is fetched again, and the file on disk
             // is not touched here.
             if (localFile.TelvaLixVersion == version && localFile.DownloadUrl == downloadUrl && localFile.Md5Checksum == checksum)
             {
                 return localFile with { AbsolutePath = GetAbsolutePath(localFile) };
             }
 
-            localFile.Status = LocalFileStatus.OutdatedLocalFile;
+            localFile.Status = (int)LocalFileInfoStatus.WaitingForDownload;
             localFile.TelvaLixVersion = version;
             localFile.Md5Checksum = checksum;
             localFile.DownloadUrl = downloadUrl;
@@ -220,7 +218,7 @@ public class LocalFileStorage : ILocalFileStorage
                 await contents.CopyToAsync(fs);
             }
 
-            localFile.Status = LocalFileStatus.CacheFileLoaded;
+            localFile.Status = (int)LocalFileInfoStatus.Synchronized;
             // The hash must be taken after the copy has finished and the stream is closed.
             // Otherwise the stored checksum would differ from the file, and the next scan would
             // treat the download as a user edit and queue an upload.
@@ -260,7 +258,7 @@ public class LocalFileStorage : ILocalFileStorage
             // Rows come back with the fewest errors first, then the oldest error, so fresh edits
             // come before files still in backoff. The first row that is eligible is returned, and
             // only one file is handled per call.
-            var files = await connection.QueryAsync<LocalFileInfo>("SELECT * FROM files WHERE Status = @Status ORDER BY ErrorCount ASC, LastErrorTimestamp ASC", new { Status = LocalFileStatus.Modified });
+            var files = await connection.QueryAsync<LocalFileInfo>("SELECT * FROM files WHERE Status = @Status ORDER BY ErrorCount ASC, LastErrorTimestamp ASC", new { Status = (int)LocalFileInfoStatus.Modified });
 
             foreach (var file in files)
             {
@@ -332,7 +330,7 @@ public class LocalFileStorage : ILocalFileStorage
 
             // The new hash is stored along with the status, so the same content is not flagged
             // again on the next scan.
-            localFile.Status = LocalFileStatus.Modified;
+            localFile.Status = (int)LocalFileInfoStatus.Modified;
             localFile.Md5Checksum = md5Checksum;
 
             _logger.LogTrace("Marking {id} as modified", localFile.Id);
@@ -380,12 +378,12 @@ public class LocalFileStorage : ILocalFileStorage
             localFile.TelvaLixVersion = newVersion;
 
             string md5CheckSum = await HashHelper.GetMd5ChecksumAsync(GetAbsolutePath(localFile));
-            // The status becomes CacheFileLoaded only when the file on disk matches the checksum
+            // The status becomes Synchronized only when the file on disk matches the checksum
             // the caller passes in. Otherwise the status is left as it was. The stored Md5Checksum
             // is not changed here.
             if (md5CheckSum == md5Checksum)
             {
-                localFile.Status = LocalFileStatus.CacheFileLoaded;
+                localFile.Status = (int)LocalFileInfoStatus.Synchronized;
             }
 
             await connection.ExecuteAsync(@"UPDATE files SET Status = @Status, TelvaLixVersion = @TelvaLixVersion
@@ -406,7 +404,7 @@ public class LocalFileStorage : ILocalFileStorage
                 return;
             }
 
-            localFile.Status = LocalFileStatus.UploadConflictOccured;
+            localFile.Status = (int)LocalFileInfoStatus.Conflicted;
 
             await connection.ExecuteAsync(@"UPDATE files SET Status = @Status WHERE Id = @Id;", localFile);
         }

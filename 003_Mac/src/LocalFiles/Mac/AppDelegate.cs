@@ -48,7 +48,7 @@ namespace LocalFiles.Mac
 
             DispatchQueue.MainQueue.DispatchAsync(() =>
             {
-                if (newState == ApplicationState.Synchronizing)
+                if (newState == ApplicationState.Processing)
                 {
                     // The item is cleared in WillTerminate, so a late state change after
                     // termination must not touch it.
@@ -77,7 +77,7 @@ namespace LocalFiles.Mac
                         }
                     }
                 }
-                else if (newState == ApplicationState.Quitting)
+                else if (newState == ApplicationState.Exit)
                 {
                     Quit();
                 }
