@@ -101,7 +101,6 @@ public class NSViewController : NSObject
 public enum NSStatusItemLength
 {
     Variable = -1,
-    Square = -2,
 }
 
 public class NSStatusBar : NSObject
@@ -156,9 +155,11 @@ public class NSImage : NSObject
     public static NSImage ImageNamed(string name) => new(name);
 }
 
-public class NSMenu(string title) : NSObject
+public class NSMenu : NSObject
 {
-    public string Title { get; } = title;
+    public NSMenu(string title)
+    {
+    }
 
     internal List<NSMenuItem> Items { get; } = new();
 
@@ -185,7 +186,6 @@ public class NSMenuItem : NSObject
 
 public enum NSAlertStyle
 {
-    Warning,
     Informational,
     Critical,
 }
@@ -213,10 +213,7 @@ public class NSAlert : NSObject
 public enum NSUserNotificationActivationType
 {
     None,
-    ContentsClicked,
     ActionButtonClicked,
-    Replied,
-    AdditionalActionClicked,
 }
 
 public class NSUserNotification : NSObject

@@ -5,13 +5,8 @@ using Foundation;
 
 namespace CoreServices;
 
-[Flags]
 public enum LSRoles : uint
 {
-    None = 1,
-    Viewer = 2,
-    Editor = 4,
-    Shell = 8,
     All = 0xFFFFFFFF,
 }
 

@@ -18,9 +18,11 @@ public enum SecStatusCode
     ItemNotFound = -25300,
 }
 
-public class SecRecord(SecKind kind)
+public class SecRecord
 {
-    public SecKind Kind { get; } = kind;
+    public SecRecord(SecKind kind)
+    {
+    }
 
     public string? Service { get; set; }
 
