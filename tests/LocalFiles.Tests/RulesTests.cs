@@ -42,6 +42,11 @@ public class LocalFileStorageTests
 
         var outdated = await _storage.InitFileAsync(7, "a.txt", "v2", "http://localhost/7", Md5("abc"));
         Assert.Equal((file.Id, (int)LocalFileInfoStatus.WaitingForDownload, "v2"), (outdated.Id, outdated.Status, outdated.TelvaLixVersion));
+
+        // The old bytes on disk are no edit of a newer version that waits for its download.
+        var newer = await _storage.InitFileAsync(7, "a.txt", "v3", "http://localhost/7", Md5("newer"));
+        await _storage.DetectIfFileIsModifiedAsync(newer.AbsolutePath);
+        Assert.Equal((int)LocalFileInfoStatus.WaitingForDownload, (await _storage.GetFileInfoAsync(file.Id))!.Status);
     }
 
     [Fact]

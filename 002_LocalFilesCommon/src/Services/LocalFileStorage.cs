@@ -308,6 +308,14 @@ public class LocalFileStorage : ILocalFileStorage
                 return;
             }
 
+            // A row waiting for its download holds the server's checksum, not the one of the file
+            // on disk, so its old or partly written content is no user edit.
+            if (localFile.Status == (int)LocalFileInfoStatus.WaitingForDownload)
+            {
+                _logger.LogDebug("File {absolutePath} is waiting for download", absolutePath);
+                return;
+            }
+
             string md5Checksum;
 
             try
