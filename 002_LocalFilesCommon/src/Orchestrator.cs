@@ -312,7 +312,7 @@ public class Orchestrator
         }
         try
         {
-            var proc = new System.Diagnostics.Process();
+            using var proc = new System.Diagnostics.Process();
             // UseShellExecute is needed so the OS opens the file with its associated application
             // rather than running it.
             proc.StartInfo = new System.Diagnostics.ProcessStartInfo(absolutePath) { UseShellExecute = true };

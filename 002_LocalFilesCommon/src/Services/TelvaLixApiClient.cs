@@ -47,6 +47,8 @@ public class TelvaLixApiClient : ITelvaLixApiClient
                     url,
                     response.StatusCode
                 );
+                // The unread body would hold its pooled connection.
+                response.Dispose();
                 // This exception is caught just below and rewrapped as DownloadFileException.
                 throw new ApplicationException("Could not download file");
             }
