@@ -94,7 +94,7 @@ public class OpenAndSaveTests
     [Fact]
     public async Task ClientError_BacksUpMarksConflictedAndTells()
     {
-        await using var server = new ServerRun("notes.txt");
+        await using var server = new ServerRun("notes.txt", "other.txt");
         using var run = new ProgramRun();
         await run.OpenAsync(await server.AssetAsync("notes.txt"));
         await server.StopAsync();
@@ -110,6 +110,13 @@ public class OpenAndSaveTests
         var backup = Directory.GetFiles(Path.Combine(run.Support, "backup")).Single();
         Assert.Matches(@"notes_\d{8}_\d{6}\.txt$", backup);
         Assert.Equal("contents of notes.txt edited", File.ReadAllText(backup));
+
+        // A token gone from the keychain is none: the server refuses the edit in the same way.
+        await run.OpenAsync(await server.AssetAsync("other.txt"));
+        File.Delete(Path.Combine(run.Home, "Library", "Keychains", "login.keychain.json"));
+        File.AppendAllText(run.LocalPath(run.Rows().Single(r => r.Status == 0), "other.txt"), " edited");
+        Wait.Until(() => Directory.GetFiles(Path.Combine(run.Support, "backup")).Length == 2, "a second backup");
+        Assert.All(run.Rows(), r => Assert.Equal(3, r.Status));
     }
 
     [Fact]

@@ -39,7 +39,12 @@ public class MacSecureTokenStorage : ISecureTokenStorage
 
         _logger.LogDebug("Retrieving secure token for file {fileId}", fileId);
         var result = SecKeyChain.QueryAsRecord(GetRecord(fileId), out var status);
-        // A missing entry also fails this check, so callers get an exception rather than null.
+        // A missing entry is no error: callers get null.
+        if (status == SecStatusCode.ItemNotFound)
+        {
+            return Task.FromResult<string?>(null);
+        }
+
         if (status != SecStatusCode.Success)
         {
             throw new ApplicationException($"Could not retrieve secure token for {fileId}. Error: {status}");
