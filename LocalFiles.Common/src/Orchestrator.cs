@@ -214,11 +214,11 @@ public class Orchestrator
         {
             var token = await _secureTokenStorage.GetTokenForFileAsync(fileInfo.Id);
 
-            string newTelvaLixFileContentUrl;
+            string newTelvaLixVersion;
 
             using (var fileContentStream = await _localFileStorage.ReadAsync(fileInfo.Id))
             {
-                newTelvaLixFileContentUrl = await _telvaLixApiClient.UploadAsync(
+                newTelvaLixVersion = await _telvaLixApiClient.UploadAsync(
                     fileContentStream,
                     fileInfo.DownloadUrl,
                     fileInfo.TelvaLixAssetId,
@@ -228,8 +228,8 @@ public class Orchestrator
 
             _networkIsNotAvailable = false;
 
-            // Records the new server URL as the current version so the next upload is based on it.
-            await _localFileStorage.UpdateVersionAsync(fileInfo.Id, newTelvaLixFileContentUrl, fileInfo.Md5Checksum);
+            // Records the new version as the current one so the next upload is based on it.
+            await _localFileStorage.UpdateVersionAsync(fileInfo.Id, newTelvaLixVersion, fileInfo.Md5Checksum);
 
             _notifications.ShowNotification(_localizer["File {0} was successfully uploaded to TelvaLix.", fileInfo.TelvaLixFileName], false);
         }

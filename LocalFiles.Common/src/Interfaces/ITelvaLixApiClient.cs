@@ -4,7 +4,7 @@ namespace LocalFiles.Common.Interfaces
     {
         Task<Stream> DownloadAsync(string url, string token);
         /// <summary>
-        /// Uploads new contents and returns a string result.
+        /// Uploads new contents and returns the asset's new version.
         /// </summary>
         Task<string> UploadAsync(Stream contents, string downloadUrl, int telvaLixAssetId, string version, string token);
     }

@@ -26,7 +26,7 @@ public class LocalFileStorage : ILocalFileStorage
     /// by the one-second throttle.
     /// </summary>
     private readonly SemaphoreSlim _fileModifiedSemaphore = new SemaphoreSlim(0, 1);
-    private DateTime _lastSempahoreRelease;
+    private DateTime _lastSemaphoreRelease;
 
     public LocalFileStorage(IOptions<LocalFileStorageOptions> options, ILogger<LocalFileStorage> logger)
     {
@@ -354,9 +354,9 @@ public class LocalFileStorage : ILocalFileStorage
                 // The semaphore holds at most one count, so releases are throttled to one per
                 // second and extra signals add nothing. The field starts at DateTime.MinValue, so
                 // the first modification always releases.
-                if (utcNow - _lastSempahoreRelease > TimeSpan.FromSeconds(1)) 
+                if (utcNow - _lastSemaphoreRelease > TimeSpan.FromSeconds(1)) 
                 {
-                    _lastSempahoreRelease = utcNow;
+                    _lastSemaphoreRelease = utcNow;
                     _fileModifiedSemaphore.Release();
                 }
 
@@ -385,11 +385,11 @@ public class LocalFileStorage : ILocalFileStorage
 
             localFile.TelvaLixVersion = newVersion;
 
-            string md5CheckSum = await HashHelper.GetMd5ChecksumAsync(GetAbsolutePath(localFile));
+            string fileMd5Checksum = await HashHelper.GetMd5ChecksumAsync(GetAbsolutePath(localFile));
             // The status becomes Synchronized only when the file on disk matches the checksum
             // the caller passes in. Otherwise the status is left as it was. The stored Md5Checksum
             // is not changed here.
-            if (md5CheckSum == md5Checksum)
+            if (fileMd5Checksum == md5Checksum)
             {
                 localFile.Status = (int)LocalFileInfoStatus.Synchronized;
             }

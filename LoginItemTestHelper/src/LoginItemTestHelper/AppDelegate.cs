@@ -31,10 +31,10 @@ namespace LoginItemTestHelper
                 path = path.DeleteLastPathComponent();
                 path = path.DeleteLastPathComponent();
                 // Try the main executable first, then the app bundle.
-                string helperPlistPath = path + "/Contents/MacOS/LocalFiles.Mac";
+                string mainAppExecutablePath = path + "/Contents/MacOS/LocalFiles.Mac";
                 // If launching the executable fails, the bundle directory is tried instead, and a
                 // second failure is ignored.
-                if (!NSWorkspace.SharedWorkspace.LaunchApplication(helperPlistPath))
+                if (!NSWorkspace.SharedWorkspace.LaunchApplication(mainAppExecutablePath))
                     NSWorkspace.SharedWorkspace.LaunchApplication(path);
             }
             else
