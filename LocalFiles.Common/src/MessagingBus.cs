@@ -33,9 +33,7 @@ public class MessagingBus
 
     public static async Task<WorkItem?> GetWorkItemAsync(CancellationToken cancellationToken = default)
     {
-        var item = await _workItems.Reader.ReadAsync(cancellationToken);
-
-        return item;
+        return await _workItems.Reader.ReadAsync(cancellationToken);
     }
 
     /// <summary>

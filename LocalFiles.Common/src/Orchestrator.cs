@@ -181,8 +181,6 @@ public class Orchestrator
             _logger.LogDebug("Setting state to {state}", ApplicationState.Idle);
             // Always back to Idle, whether opening succeeded or not.
             await MessagingBus.SetApplicationStateAsync(ApplicationState.Idle);
-
-            await Task.CompletedTask;
         }
     }
 
@@ -202,7 +200,7 @@ public class Orchestrator
         }
 
         // While offline the "uploading" toast is suppressed so retries stay quiet.
-        if(_networkIsNotAvailable == false)
+        if (!_networkIsNotAvailable)
         {
             _notifications.ShowNotification(_localizer["Uploading changes to TelvaLix..."], true);
         }
@@ -253,7 +251,7 @@ public class Orchestrator
             _logger.LogWarning(networkException, "Network is not availble");
 
             // Returns inside catch, but finally still resets the state to Idle.
-            if (_networkIsNotAvailable == true)
+            if (_networkIsNotAvailable)
             {
                 // We already know that network connectivity is lost. No need to notify the user again.
                 return;
@@ -300,9 +298,8 @@ public class Orchestrator
     {
         var fileExtension = Path.GetExtension(absolutePath).TrimStart('.');
 
-        // Files without an extension are refused as well; comparison ignores case, so the ToUpper
-        // only affects logging.
-        if (string.IsNullOrWhiteSpace(fileExtension) || _extensionsBlacklist.Contains(fileExtension.ToUpper(), StringComparer.OrdinalIgnoreCase))
+        // Files without an extension are refused as well; the comparison ignores case.
+        if (string.IsNullOrWhiteSpace(fileExtension) || _extensionsBlacklist.Contains(fileExtension, StringComparer.OrdinalIgnoreCase))
         {
             _logger.LogInformation("Extension {extension} is blacklisted", fileExtension);
             _notifications.ShowNotification(

@@ -33,8 +33,7 @@ public class ApiController : Controller
     [Route("ping")]
     public async Task<string> Ping()
     {
-        var pong = await Task.FromResult("Pong :)");
-        return pong;
+        return await Task.FromResult("Pong :)");
     }
 
     [HttpGet]

@@ -105,7 +105,7 @@ public class LocalFileStorage : ILocalFileStorage
         try
         {
             // If the backup directory cannot be created, no backup is attempted.
-            var dirPath = Directory.CreateDirectory(Path.Combine(_directoryPath, BackupDirectory));
+            Directory.CreateDirectory(Path.Combine(_directoryPath, BackupDirectory));
         }
         catch (Exception ex)
         {
@@ -514,7 +514,7 @@ public class LocalFileStorage : ILocalFileStorage
     private SqliteConnection GetConnection()
     {
         string databasePath = Path.Combine(_directoryPath, DatabaseFileName);
-        var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + databasePath + ";");
+        var connection = new SqliteConnection("Data Source=" + databasePath + ";");
         // Each connection waits for writes to reach the disk before going on. Dapper opens a
         // closed connection for each call and closes it again afterwards.
         connection.Execute("PRAGMA synchronous = FULL;");

@@ -54,8 +54,7 @@ public class TelvaLixApiClient : ITelvaLixApiClient
             }
 
             // The caller owns this stream and must dispose it.
-            var contentStream = await response.Content.ReadAsStreamAsync();
-            return contentStream;
+            return await response.Content.ReadAsStreamAsync();
         }
         catch (Exception e)
         {
@@ -82,7 +81,7 @@ public class TelvaLixApiClient : ITelvaLixApiClient
         try
         {
             var uploadUrl =
-                new Uri(downloadUrl).GetLeftPart(UriPartial.Authority) + $"/asset_sync";
+                new Uri(downloadUrl).GetLeftPart(UriPartial.Authority) + "/asset_sync";
             var request = new HttpRequestMessage(HttpMethod.Put, uploadUrl);
             request.Headers.Add("Authentication", token);
             // The server compares this version with its own to detect a conflict.

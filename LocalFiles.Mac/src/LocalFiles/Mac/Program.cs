@@ -80,7 +80,7 @@ namespace LocalFiles.Mac
 
             // Counts processes with the same executable name, including this one, so more than one
             // means another copy is running.
-            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly()!.Location))!.Count() > 1)
+            if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly()!.Location)).Count() > 1)
             {
                 Log.Information("Another instance is already running, exiting...");
                 return;

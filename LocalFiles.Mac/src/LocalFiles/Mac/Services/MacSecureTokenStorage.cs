@@ -71,7 +71,7 @@ public class MacSecureTokenStorage : ISecureTokenStorage
         _logger.LogDebug("Storing secure token for file {fileId}", fileId);
         // Adding fails if an entry with the same keys already exists, so any earlier token is
         // removed first; if that removal fails, nothing is added.
-        var getResult = SecKeyChain.FindGenericPassword(record.Service, record.Account, out var data);
+        var getResult = SecKeyChain.FindGenericPassword(record.Service, record.Account, out _);
         if (getResult == SecStatusCode.Success)
         {
             _logger.LogTrace("Deleting existing secure token for file {fileId}", fileId);
