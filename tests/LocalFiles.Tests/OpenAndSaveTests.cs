@@ -1,5 +1,6 @@
 using System.Net;
 using LocalFiles.Common;
+using LocalFiles.Common.Models;
 
 namespace LocalFiles.Tests;
 
@@ -18,7 +19,7 @@ public class OpenAndSaveTests
         var path = run.LocalPath(row, "notes.txt");
         Assert.Equal("contents of notes.txt", File.ReadAllText(path));
         Assert.Equal(path + "\n", run.Opened);
-        Assert.Equal(0, row.Status);
+        Assert.Equal((int)LocalFileInfoStatus.Synchronized, row.Status);
         var icons = run.Since(mark).Where(l => l.StartsWith("status item:")).ToList();
         Assert.Equal(["status item: sn-busy", "status item: sn-idle"], icons);
 
@@ -62,7 +63,7 @@ public class OpenAndSaveTests
         run.WaitFor("File notes.txt was successfully uploaded to TelvaLix.", mark);
         Assert.Equal("contents of notes.txt edited", File.ReadAllText(Path.Combine(server.Folder, "notes.txt")));
         var row = run.Rows()[0];
-        Assert.Equal(0, row.Status);
+        Assert.Equal((int)LocalFileInfoStatus.Synchronized, row.Status);
         Assert.Equal((await server.AssetAsync("notes.txt")).Version, row.TelvaLixVersion);
 
         Assert.True(run.Quit());
@@ -85,7 +86,7 @@ public class OpenAndSaveTests
         File.AppendAllText(run.LocalPath(run.Rows()[0], "notes.txt"), " edited here");
         run.WaitFor("alert (Critical): File conflict detected", mark);
 
-        Assert.Equal(3, run.Rows()[0].Status);
+        Assert.Equal((int)LocalFileInfoStatus.Conflicted, run.Rows()[0].Status);
         var copy = Directory.GetFiles(Path.Combine(server.Folder, "conflicts")).Single();
         Assert.Equal("contents of notes.txt edited here", File.ReadAllText(copy));
         Assert.Equal("edited on the web", File.ReadAllText(Path.Combine(server.Folder, "notes.txt")));
@@ -106,7 +107,7 @@ public class OpenAndSaveTests
         run.WaitFor("alert (Critical): Client error", mark);
 
         run.WaitFor("notification: TelvaLix Edit: The access token is not valid.", mark);
-        Assert.Equal(3, run.Rows()[0].Status);
+        Assert.Equal((int)LocalFileInfoStatus.Conflicted, run.Rows()[0].Status);
         var backup = Directory.GetFiles(Path.Combine(run.Support, "backup")).Single();
         Assert.Matches(@"notes_\d{8}_\d{6}\.txt$", backup);
         Assert.Equal("contents of notes.txt edited", File.ReadAllText(backup));
@@ -114,9 +115,9 @@ public class OpenAndSaveTests
         // A token gone from the keychain is none: the server refuses the edit in the same way.
         await run.OpenAsync(await server.AssetAsync("other.txt"));
         File.Delete(Path.Combine(run.Home, "Library", "Keychains", "login.keychain.json"));
-        File.AppendAllText(run.LocalPath(run.Rows().Single(r => r.Status == 0), "other.txt"), " edited");
+        File.AppendAllText(run.LocalPath(run.Rows().Single(r => r.Status == (int)LocalFileInfoStatus.Synchronized), "other.txt"), " edited");
         Wait.Until(() => Directory.GetFiles(Path.Combine(run.Support, "backup")).Length == 2, "a second backup");
-        Assert.All(run.Rows(), r => Assert.Equal(3, r.Status));
+        Assert.All(run.Rows(), r => Assert.Equal((int)LocalFileInfoStatus.Conflicted, r.Status));
     }
 
     [Fact]
@@ -152,7 +153,7 @@ public class OpenAndSaveTests
         File.AppendAllText(run.LocalPath(run.Rows()[0], "notes.txt"), " edited");
         run.WaitFor("notification: TelvaLix Edit: Could not synchronize changes to TelvaLix.", mark);
         Wait.Until(() => run.Rows()[0].ErrorCount == 1, "the error count");
-        Assert.Equal(1, run.Rows()[0].Status);
+        Assert.Equal((int)LocalFileInfoStatus.Modified, run.Rows()[0].Status);
 
         Directory.Delete(served);
         File.Move(served + ".away", served);

@@ -13,7 +13,7 @@ public record LocalFileInfo
 {
     /// <summary>
     /// Parameterless constructor for materializers such as Dapper: it leaves Id and the other
-    /// strings null, while Status still starts at 2 and AbsolutePath empty.
+    /// strings null, while Status still starts at WaitingForDownload and AbsolutePath empty.
     /// </summary>
     private LocalFileInfo() {}
 
@@ -28,11 +28,11 @@ public record LocalFileInfo
         TelvaLixFileName = telvaLixFilename;
         DownloadUrl = downloadUrl;
         Md5Checksum = md5Checksum;
-        Status = 2;
+        Status = (int)LocalFileInfoStatus.WaitingForDownload;
     }
 
     public string Id { get; set; }
-    public int Status { get; set; } = 2;
+    public int Status { get; set; } = (int)LocalFileInfoStatus.WaitingForDownload;
     public string DownloadUrl { get; set; }
     public int TelvaLixAssetId { get; set; }
     public string TelvaLixVersion { get; set; }
