@@ -64,10 +64,10 @@ public record OpenFileRequest(
     [JsonPropertyName("checksum")]
     public string Checksum { get; init; } = Checksum;
 }
-public record UploadFileRequest(LocalFileInfo localFile) : WorkItem
+public record UploadFileRequest(LocalFileInfo LocalFile) : WorkItem
 {
     /// <summary>
     /// Has no JsonPropertyName, so its JSON key comes from the property name.
     /// </summary>
-    public LocalFileInfo localFile { get; init; } = localFile;
+    public LocalFileInfo LocalFile { get; init; } = LocalFile;
 }

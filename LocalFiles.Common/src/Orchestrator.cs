@@ -94,7 +94,7 @@ public class Orchestrator
                 await DownloadAndOpenFileAsync(openFileRequest);
                 break;
             case UploadFileRequest uploadFileRequest:
-                await UploadFileAsync(uploadFileRequest.localFile);
+                await UploadFileAsync(uploadFileRequest.LocalFile);
                 break;
             case ManualSynchronizationRequest:
                 {
